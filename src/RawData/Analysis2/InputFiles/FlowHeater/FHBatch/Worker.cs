@@ -113,6 +113,7 @@ namespace FlowHeater.Batch
 
                 string m_LogMode = !AppWork.IsSilentMode ? GetParameter($"LogMode:{nIndex}", "overwrite") : "";
                 if (AppWork.IsSilentMode) m_LogMode = "append";
+                if (m_LogMode == "overwrite" && File.Exists(m_LogFile)) File.Delete(m_LogFile);
 
                 string writefilename = !String.IsNullOrEmpty(m_LogFile) ? m_LogFile : readfilename;
 
@@ -354,7 +355,7 @@ namespace FlowHeater.Batch
         static private void ThreadServerFeedback(object data)
         {
             string namedpipes = (string)data;
-            var notify = new NotifyTaskStatus();
+            var notify = m_NotifyTaskStatus;
             int indicator = 0;
 
             for (; ; )
@@ -474,7 +475,7 @@ namespace FlowHeater.Batch
                 else continue;
 
                 string option = (t.ToUpper().Split(new[] { '=' })[0]);
-                if (name == option || optionname == option) return true;
+                if (name == option || optionname.ToUpper() == option) return true;
             }
             return false;
         }
@@ -488,7 +489,7 @@ namespace FlowHeater.Batch
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string GetParameter(string name, string defaultvalue)
         {
-            name = GetParameterName(name);
+            name = GetParameterName(name) ?? name;
 
             foreach (string s in Args)
             {
@@ -655,6 +656,7 @@ namespace FlowHeater.Batch
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LogWarn(string msg, params object[] args)
         {
+            if (!m_bShowWarning) return;
             WriteLog("WARN", msg, args);
         }
 

@@ -72,6 +72,7 @@ namespace FlowHeater.Tests
             Assert.Equal(0, code);
             Assert.Contains("Data directory is " + DataDir, output);
             Assert.Contains("AppPath  directory is " + m_AppPath, output);
+            Assert.StartsWith("Useage:", Run("/?").Item2);
         }
 
         [Fact]
@@ -79,7 +80,8 @@ namespace FlowHeater.Tests
         {
             MakeDefinition("d0.sqlite");
             MakeDefinition("d1.sqlite");
-            (_, string output) = Run("/ReadDefinition:0=d0.sqlite", "/LogFile:0=run0.log", "/ReadDefinition:1=d1.sqlite", "/LogFile:1=run1.log", "/DEBUG");
+            (int code, string output) = Run("/ReadDefinition:0=d0.sqlite", "/LogFile:0=run0.log", "/ReadDefinition:1=d1.sqlite", "/LogFile:1=run1.log", "/DEBUG");
+            Assert.Equal(0, code);
             string log = Read("run0.log");
             Assert.Contains("Start, Argv[0]", log);
             Assert.Contains("RowProceeded, GUID '11111111-1111-1111-1111-111111111111' with type 'Normal'", log);

@@ -99,6 +99,9 @@ namespace FlowHeater.Batch
                 if (AppWork.IsSilentMode) readfilename = AppWork.CreateDatabaseFilename(GetParameter($"Definition:{nIndex}", GetParameter("Definition")), "sqlite");
                 if (AppWork.IsSilentMode && !File.Exists(readfilename)) readfilename = AppWork.CreateDatabaseFilename(GetParameter($"Definition:{nIndex}", GetParameter("Definition")), "sdf");
 
+                // Keine weitere Definition angegeben
+                if (nIndex > 0 && readfilename == null) break;
+
                 if (String.IsNullOrEmpty(readfilename) || !File.Exists(readfilename))
                 {
                     string s = $"Can not find definition file {readfilename}";
@@ -532,7 +535,7 @@ namespace FlowHeater.Batch
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsParameterName(string name)
         {
-            return name == GetParameterName(name);
+            return GetParameter(name) != null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -114,13 +114,13 @@ namespace FlowHeater.Batch
                 m_LogFile = !AppWork.IsSilentMode ? GetParameter($"LogFile:{nIndex}", null) : "";
                 if (AppWork.IsSilentMode) m_LogFile = Path.ChangeExtension(readfilename, ".log.txt");
 
-                string m_LogMode = !AppWork.IsSilentMode ? GetParameter($"LogMode:{nIndex}", "overwrite") : "";
-                if (AppWork.IsSilentMode) m_LogMode = "append";
-                if (m_LogMode == "overwrite" && File.Exists(m_LogFile)) File.Delete(m_LogFile);
+                string logmode = !AppWork.IsSilentMode ? GetParameter($"LogMode:{nIndex}", "overwrite") : "";
+                if (AppWork.IsSilentMode) logmode = "append";
+                if (logmode == "overwrite" && File.Exists(m_LogFile)) File.Delete(m_LogFile);
 
                 string writefilename = !String.IsNullOrEmpty(m_LogFile) ? m_LogFile : readfilename;
 
-                var m_Duration = new TimeDiff();
+                var duration = new TimeDiff();
 
                 LogInfo($"Start, Argv[{nIndex}] is '{GetParameter($"Argv:{nIndex}", "").Replace("\"", "\"\"")}'");
 
@@ -161,7 +161,7 @@ namespace FlowHeater.Batch
 
                 ExecuteDefinition(m_CurrentReadFilename, m_CurrentWriteFilename);
 
-                LogDebug($"Batch terminated after {m_Duration.Elapsed}");
+                LogDebug($"Batch terminated after {duration.Elapsed}");
                 LogDebug("");
 
                 if (IsOptionSet("Wait"))

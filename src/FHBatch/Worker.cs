@@ -153,7 +153,7 @@ namespace FlowHeater.Batch
                     break;
                 }
 
-                if (m_Delimiter == null) m_Delimiter = GetParameter("Delimiter", FlowHeater.Core.CSVConst.Delimiter);
+                if (m_Delimiter == null) m_Delimiter = GetParameter("Delimiter", CSVConst.Delimiter);
 
                 m_CurrentWriteFilename = writefilename;
                 LogDebug("with delimiter '{1}'", m_CurrentWriteFilename, m_Delimiter);
@@ -183,7 +183,7 @@ namespace FlowHeater.Batch
             lock (m_SyncObject) m_bRun = false;
 
             DateTime dtEndBatch = DateTime.Now;
-            LogInfo("Total batch duration {0}", new FlowHeater.Core.TimeDiff(m_dtStartBatch, dtEndBatch));
+            LogInfo("Total batch duration {0}", new TimeDiff(m_dtStartBatch, dtEndBatch));
             LogInfo("Quit ...");
 
             return m_ExitCode;
@@ -391,7 +391,7 @@ namespace FlowHeater.Batch
             {
                 try
                 {
-                    if (FlowHeater.Core.Server.Messages.NamedPipes.ClientPipeExists(namedpipes))
+                    if (NamedPipes.ClientPipeExists(namedpipes))
                     {
                         NamedPipes np = new(PipeDirection.Out);
                         BaseMessage m = new();
@@ -718,8 +718,8 @@ namespace FlowHeater.Batch
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string AddCSV(string line, string value, bool bReplaceDelimiter = true)
         {
-            if (String.IsNullOrEmpty(line)) return bReplaceDelimiter && !String.IsNullOrEmpty(value) ? value.Replace(Delimiter, FlowHeater.Core.CSVConst.Replace) : value; 
-            return line + Delimiter + (bReplaceDelimiter && !String.IsNullOrEmpty(value) ? value.Replace(Delimiter, FlowHeater.Core.CSVConst.Replace) : value);
+            if (String.IsNullOrEmpty(line)) return bReplaceDelimiter && !String.IsNullOrEmpty(value) ? value.Replace(Delimiter, CSVConst.Replace) : value; 
+            return line + Delimiter + (bReplaceDelimiter && !String.IsNullOrEmpty(value) ? value.Replace(Delimiter, CSVConst.Replace) : value);
         }
 
         private string Delimiter

@@ -226,7 +226,7 @@ namespace FlowHeater.Batch
             fitter.Add(new AdapterPrint(tp.Mondata));
             fitter.Finish += fitter_Finish;
 
-            adapter.Direction = fmParameterReader.GetParameter($"ProcessingLoop:{0}", "invalue");
+            adapter.Direction = fmParameterReader.GetParameter("ProcessingLoop:0", "invalue");
             adapter.Projekt = Path.GetFileNameWithoutExtension(readfilename);
             adapter.Notify = m_NotifyTaskStatus;
             adapter.Notify.Start();
@@ -422,7 +422,7 @@ namespace FlowHeater.Batch
 
         private bool NeedHelp => IsOptionSet("Help") || IsParameterName("H") || IsParameterName("HELP") || IsParameterName("?");
         
-        private int MaxRows => int.TryParse(GetParameter("Rows"), out int rows) ? rows : 500;
+        private int MaxRows => int.TryParse(GetParameter("Rows"), out int rows) ? rows : m_MaxRows;
 
         private string[] Args => m_Args;
 

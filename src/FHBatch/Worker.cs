@@ -188,7 +188,7 @@ namespace FlowHeater.Batch
 
             return m_ExitCode;
 
-        } // public void DoWork()
+        } // public int DoWork()
 
         #endregion
 
@@ -358,7 +358,6 @@ namespace FlowHeater.Batch
         static private void ThreadServerFeedback(object data)
         {
             string namedpipes = (string)data;
-            var notify = m_NotifyTaskStatus;
             int indicator = 0;
 
             for (; ; )
@@ -370,10 +369,10 @@ namespace FlowHeater.Batch
 
                     lock (m_SyncObject)
                     {
-                        pmessage.Value = notify.Value;
-                        pmessage.Total = notify.Total;
-                        pmessage.Progress = (int)notify.Indicator[0];
-                        pmessage.TotalProgress = (int)notify.Indicator[1];
+                        pmessage.Value = m_NotifyTaskStatus.Value;
+                        pmessage.Total = m_NotifyTaskStatus.Total;
+                        pmessage.Progress = (int)m_NotifyTaskStatus.Indicator[0];
+                        pmessage.TotalProgress = (int)m_NotifyTaskStatus.Indicator[1];
                         pmessage.Add("LIMITS", Encoding.Serialize(m_NotifyTaskStatus.Problem.Limits));
                         pmessage.Add("Operations", Encoding.Serialize(m_NotifyTaskStatus.Operations));
                         pmessage.Add("ResTable", Encoding.Serialize(m_NotifyTaskStatus.Color));
@@ -702,7 +701,7 @@ namespace FlowHeater.Batch
                     case "ERROR":
                     case "WARN":
                     case "DEBUG":
-                        Console.WriteLine((type + ":" + text));
+                        Console.WriteLine(type + ":" + text);
                         break;
 
                     default:

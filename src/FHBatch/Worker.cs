@@ -614,7 +614,7 @@ namespace FlowHeater.Batch
             return null;
         }
 
-        #region Neu
+        #region Task server
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected static BaseMessage SendReceiveNamedPipe(BaseMessage request)
